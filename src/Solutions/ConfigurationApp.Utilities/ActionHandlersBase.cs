@@ -20,7 +20,7 @@ namespace ConfigurationApp.Utilities
          _productVersion = productVersion;
          _configurationBuild = configurationBuild;
          _companyName = companyName;
-         RegistryHelpers = registryHelpers ?? throw new ArgumentNullException(nameof(registryHelpers));
+         RegistryHelpers = registryHelpers;
       }
 
       protected IRegistryHelpers RegistryHelpers { get; }

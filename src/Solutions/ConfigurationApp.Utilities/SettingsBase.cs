@@ -14,8 +14,8 @@ namespace ConfigurationApp.Utilities
 
       protected SettingsBase(string bundleName, IFileSystem fileSystem)
       {
-         _fileSystem = fileSystem ?? throw new ArgumentNullException(nameof(fileSystem));
-         _filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ConfigurationApp", bundleName ?? string.Empty, GetType().FullName + ".ini");
+         _fileSystem = fileSystem;
+         _filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ConfigurationApp", bundleName, GetType().FullName + ".ini");
       }
 
       private PropertyInfo[] SettingProperties => GetType().GetProperties().Where(property => property.CanRead && property.CanWrite).ToArray();
