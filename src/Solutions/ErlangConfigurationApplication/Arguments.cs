@@ -11,7 +11,7 @@ namespace Erlang_OTP_Configuration
    {
       private Version _installedErlangOTPVersion;
 
-      public new Version InstalledErlangOTPVersion => _installedErlangOTPVersion;
+      public Version InstalledErlangOTPVersion => _installedErlangOTPVersion;
       public IEnumerable<Version> InstalledErlangOTPVersions { get; private set; }
 
       internal new bool Parse(IReadOnlyCollection<string> args)
