@@ -136,11 +136,11 @@ namespace Erlang_OTP_Configuration
 
       private void AddFirewallRules()
       {
-         Version erlangOtpVersion = ErlangHelpers.ErlangToErtsLookup[_settings.ErlangOTPVersion];
+         Version ertsVersion = ErlangHelpers.ErlangToErtsLookup[_settings.ErlangOTPVersion];
          Log.Information("Adding rule for Peer Discovery (EPMD)");
          AddRule("RabbitMQ - Peer Discovery (EPMD)",
             null,
-            Path.Combine(ErlangHome, $@"erts-{erlangOtpVersion}\bin\epmd.exe"),
+            Path.Combine(ErlangHome, $@"erts-{ertsVersion}\bin\epmd.exe"),
             FirewallProtocol.TCP,
             new ushort[] { 4369 });
          Log.Information("Rule added");
@@ -153,7 +153,7 @@ namespace Erlang_OTP_Configuration
          Log.Information("Rule added");
          AddRule("RabbitMQ - Client Connection (erl)",
             null,
-            Path.Combine(ErlangHome, $@"erts-{erlangOtpVersion}\bin\erl.exe"),
+            Path.Combine(ErlangHome, $@"erts-{ertsVersion}\bin\erl.exe"),
             FirewallProtocol.TCP,
             new ushort[] { 5671, 5672, 5676 });
          Log.Information("Rule added");
@@ -166,7 +166,7 @@ namespace Erlang_OTP_Configuration
          Log.Information("Rule added");
          AddRule("RabbitMQ - Management Console (erl)",
             null,
-            Path.Combine(ErlangHome, $@"erts-{erlangOtpVersion}\bin\erl.exe"),
+            Path.Combine(ErlangHome, $@"erts-{ertsVersion}\bin\erl.exe"),
             FirewallProtocol.TCP,
             new ushort[] { 15672, 15676 });
          Log.Information("Rule added");
