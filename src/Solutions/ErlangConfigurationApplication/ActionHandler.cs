@@ -198,7 +198,7 @@ namespace Erlang_OTP_Configuration
 
       private void RemoveFirewallRules()
       {
-         List<IRule> appRules = _firewall.Rules.Where(h => h is WindowsFirewallHelper.FirewallAPIv2.Rules.StandardRule standardRule && standardRule.Grouping == "RabbitMQ").ToList();
+         List<IRule> appRules = _firewall.Rules.Where(rule => rule is WindowsFirewallHelper.FirewallAPIv2.Rules.StandardRule standardRule && standardRule.Grouping == "RabbitMQ").ToList();
          foreach (IRule appRule in appRules)
          {
             Log.Information("Removing firewall rule {name}", appRule.Name);
@@ -229,7 +229,7 @@ namespace Erlang_OTP_Configuration
 
       private void RemoveErlangOTPStartMenu()
       {
-         string erlangOtpStartMenuPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), "Programs", "Erlang OTP " + $"{_settings.ErlangOTPVersion.Major} (x64)");
+         string erlangOtpStartMenuPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu), "Programs", $"Erlang OTP {_settings.ErlangOTPVersion.Major} (x64)");
          Log.Information("ErLangOTPStartMenu:" + erlangOtpStartMenuPath);
          if (_fileSystem.Directory.Exists(erlangOtpStartMenuPath))
          {
@@ -245,7 +245,7 @@ namespace Erlang_OTP_Configuration
             return;
          }
          Log.Information("Setting ERLANG_HOME to \"{value}\" for the password management service", ErlangHome);
-         _serviceHelpers.StartService("BrimerelPasswordManagementEngine", false, new TimeSpan(0));
+         _serviceHelpers.StartService("BrimerelPasswordManagementEngine", false, TimeSpan.Zero);
          _passwordManagementClient.Connect("localhost", PasswordManagementHelpers.MinimumServerVersion);
          _passwordManagementClient.SetErlangHome(ErlangHome);
       }
